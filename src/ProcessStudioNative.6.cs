@@ -122,7 +122,7 @@ public static partial class ProcessStudioNative
             part="Clipboard owner transfer";
             // Re-posting the data object and flushing it makes the clipboard content stay
             // available after the source presentation closes below.
-            Marshal.ThrowExceptionForHR(ClipboardCall(()=>OleCopyToClipboard(copied)));
+            Marshal.ThrowExceptionForHR(ClipboardCall(()=>OleSetClipboard(copied)));
             part="Clipboard persistence";
             Marshal.ThrowExceptionForHR(ClipboardCall(()=>OleFlushClipboard()));
             Marshal.FinalReleaseComObject(slide);
@@ -205,7 +205,7 @@ public static partial class ProcessStudioNative
             {
                 try
                 {
-                    ClipboardCall(()=>OleCopyToClipboard(original));
+                    ClipboardCall(()=>OleSetClipboard(original));
                     if(original!=null) ClipboardCall(()=>OleFlushClipboard());
                 }catch{}
             }

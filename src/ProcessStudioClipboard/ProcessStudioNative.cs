@@ -16,7 +16,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml;
 
-namespace ProcessStudioClipboard {
 public static partial class ProcessStudioNative
 {
   private static string ThemeFont(object presentation,bool major,int language)
@@ -51,5 +50,4 @@ public static partial class ProcessStudioNative
     int l=(value??"").EndsWith("-ea",StringComparison.OrdinalIgnoreCase)?3:(value??"").EndsWith("-cs",StringComparison.OrdinalIgnoreCase)?2:language;
     return ThemeFont(presentation,major,l);
   }
-}
 }
