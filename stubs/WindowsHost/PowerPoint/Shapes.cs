@@ -65,7 +65,7 @@ namespace WindowsHost.PowerPoint {
     /// <summary>Puts the shapes, with source fonts written out and their related parts, on the clipboard.</summary>
     internal void Copy(List<Shape> shapes) {
       Presentation presentation = slide.Presentation;
-      XElement clip = new XElement("clip");
+      XElement clip = new XElement("clip", new XAttribute(XNamespace.Xmlns + "a", Presentation.A.NamespaceName), new XAttribute(XNamespace.Xmlns + "p", Presentation.P.NamespaceName), new XAttribute(XNamespace.Xmlns + "r", Presentation.R.NamespaceName));
       foreach (Shape shape in shapes) {
         XElement copy = new XElement(shape.Element);
         List<XElement> source = shape.Element.Descendants(Presentation.A + "r").ToList(), target = copy.Descendants(Presentation.A + "r").ToList();
