@@ -69,7 +69,7 @@ namespace WindowsHost {
         return true;
       }
       if (extension != ".pptx") return true;
-      (PowerPoint.Application.Running ?? new PowerPoint.Application()).Presentations.OpenInWindow(Path.GetFullPath(start.FileName));
+      (PowerPoint.Application.Running ?? new PowerPoint.Application()).Presentations.Open(Path.GetFullPath(start.FileName));
       __result = false;
       return false;
     }

@@ -42,9 +42,6 @@ namespace WindowsHost.PowerPoint {
       return presentation;
     }
 
-    /// <summary>What the shell does with a .pptx: opens it in a window, which makes it active.</summary>
-    public Presentation OpenInWindow(string path) { return Open(path); }
-
     public Presentation Add(int withWindow = -1) {
       Presentation presentation = Presentation.Blank(this);
       if (withWindow != 0) presentation.Window = new DocumentWindow();

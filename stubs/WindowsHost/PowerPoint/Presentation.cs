@@ -87,7 +87,6 @@ namespace WindowsHost.PowerPoint {
     }
 
     internal void SetXml(string part, XElement root) { parts.Remove(part); documents[part] = new XDocument(root); }
-    internal bool HasPart(string part) { return parts.ContainsKey(part); }
     internal byte[] PartBytes(string part) { return parts[part]; }
     internal void SetPart(string part, byte[] bytes) { documents.Remove(part); parts[part] = bytes; }
     void RemovePart(string part) {

@@ -124,7 +124,6 @@ namespace WindowsHost.PowerPoint {
     readonly List<Shape> shapes;
     internal ShapeRange(Slide slide, List<Shape> shapes) { this.slide = slide; this.shapes = shapes; }
     public int Count { get { return shapes.Count; } }
-    public Shape Item(int index) { return shapes[index - 1]; }
     public void Copy() { slide.Shapes.Copy(shapes); }
   }
 
@@ -133,7 +132,7 @@ namespace WindowsHost.PowerPoint {
     internal readonly XElement Element;
     internal Shape(Slide slide, XElement element) { this.slide = slide; Element = element; }
     XElement Properties { get { return Element.Elements().First(item => item.Name.LocalName.StartsWith("nv")).Elements().First(); } }
-    public string Name { get { return (string)Properties.Attribute("name"); } set { Properties.SetAttributeValue("name", value); } }
+    public string Name { get { return (string)Properties.Attribute("name"); } }
 
     public int Type {
       get {
