@@ -188,12 +188,7 @@ namespace WindowsHost.PowerPoint {
       }
     }
 
-    public Font Font {
-      get {
-        if (runs.Count == 0) return new Font(presentation, new List<XElement>(), Inherited(presentation, body), true);
-        return new Font(presentation, runs.Select(Properties).ToList(), Inherited(presentation, body), true);
-      }
-    }
+    public Font Font { get { return new Font(presentation, runs.Select(Properties).ToList(), Inherited(presentation, body), true); } }
 
     /// <summary>The runs that hold characters start to start + length - 1 (1-based).</summary>
     public TextRange Characters(int start, int length) {
