@@ -20,7 +20,7 @@ namespace WindowsHost.PowerPoint {
     static readonly XNamespace Rels = "http://schemas.openxmlformats.org/package/2006/relationships";
     static readonly XNamespace Types = "http://schemas.openxmlformats.org/package/2006/content-types";
     internal const string RelationshipBase = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
-    const string Main = "ppt/presentation.xml";
+    internal const string Main = "ppt/presentation.xml";
 
     readonly Presentations owner;
     readonly Dictionary<string, byte[]> parts = new Dictionary<string, byte[]>(StringComparer.Ordinal);
@@ -57,7 +57,8 @@ namespace WindowsHost.PowerPoint {
 
     public Slides Slides { get { return new Slides(this); } }
     public PageSetup PageSetup { get { return new PageSetup(Xml(Main).Root.Element(P + "sldSz")); } }
-    public Master SlideMaster { get { return new Master(this, Target(Main, RelationshipOfType(Main, "slideMaster"))); } }
+    internal string MasterPart { get { return Target(Main, RelationshipOfType(Main, "slideMaster")); } }
+    public Master SlideMaster { get { return new Master(this, MasterPart); } }
     public int Saved { get; set; }
 
     public void Close() { owner.Items.Remove(this); }
@@ -153,7 +154,7 @@ namespace WindowsHost.PowerPoint {
     }
 
     internal XElement ThemeFontScheme() {
-      string master = Target(Main, RelationshipOfType(Main, "slideMaster"));
+      string master = MasterPart;
       return Xml(Target(master, RelationshipOfType(master, "theme"))).Descendants(A + "fontScheme").First();
     }
 
@@ -176,18 +177,17 @@ namespace WindowsHost.PowerPoint {
   public sealed class Slides {
     readonly Presentation presentation;
     internal Slides(Presentation presentation) { this.presentation = presentation; }
-    XElement List { get { return presentation.Xml("ppt/presentation.xml").Root.Element(Presentation.P + "sldIdLst"); } }
+    XElement List { get { return presentation.Xml(Presentation.Main).Root.Element(Presentation.P + "sldIdLst"); } }
     public int Count { get { return List.Elements().Count(); } }
 
     public Slide Item(int index) {
       XElement id = List.Elements().ElementAt(index - 1);
-      return new Slide(presentation, presentation.Target("ppt/presentation.xml", (string)id.Attribute(Presentation.R + "id")));
+      return new Slide(presentation, presentation.Target(Presentation.Main, (string)id.Attribute(Presentation.R + "id")));
     }
 
     /// <summary>Adds an empty slide on the deck's blank layout (or its first one) at the index.</summary>
     public Slide Add(int index, int layout) {
-      const string main = "ppt/presentation.xml";
-      string master = presentation.Target(main, presentation.RelationshipOfType(main, "slideMaster"));
+      string master = presentation.MasterPart;
       List<string> layouts = presentation.Relationships(master).Root.Elements().Where(item => (string)item.Attribute("Type") == Presentation.RelationshipBase + "slideLayout")
         .Select(item => presentation.Target(master, (string)item.Attribute("Id"))).ToList();
       string chosen = layouts.FirstOrDefault(item => (string)presentation.Xml(item).Root.Attribute("type") == "blank") ?? layouts[0];
@@ -200,7 +200,7 @@ namespace WindowsHost.PowerPoint {
         new XElement(p + "clrMapOvr", new XElement(a + "masterClrMapping"))));
       presentation.AddRelationship(part, Presentation.RelationshipBase + "slideLayout", "../" + chosen.Substring("ppt/".Length));
       presentation.SetContentType(part, "application/vnd.openxmlformats-officedocument.presentationml.slide+xml");
-      string id = presentation.AddRelationship(main, Presentation.RelationshipBase + "slide", part.Substring("ppt/".Length));
+      string id = presentation.AddRelationship(Presentation.Main, Presentation.RelationshipBase + "slide", part.Substring("ppt/".Length));
       uint next = List.Elements().Select(item => (uint)item.Attribute("id")).DefaultIfEmpty(255u).Max() + 1;
       XElement entry = new XElement(p + "sldId", new XAttribute("id", next), new XAttribute(Presentation.R + "id", id));
       if (index - 1 < Count) List.Elements().ElementAt(index - 1).AddBeforeSelf(entry); else List.Add(entry);
