@@ -12,12 +12,7 @@ public class BridgeTests {
 
   /// <summary>Starts a bridge with a fresh HOME, runs the checks against it, then ends it.</summary>
   static void WithBridge(string[] args, Action<string> checks, bool installed = false) {
-    string home = Host.NewHome(), program = Program;
-    if (installed) {
-      program = Host.LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe");
-      Directory.CreateDirectory(Path.GetDirectoryName(program));
-      File.Copy(Program, program);
-    }
+    string home = Host.NewHome(), program = installed ? Host.Install(home) : Program;
     using (System.Diagnostics.Process process = Host.Launch(home, program, args)) {
       try { Host.WaitForHealth(); checks(Host.Token()); } finally { Host.Stop(home); }
     }

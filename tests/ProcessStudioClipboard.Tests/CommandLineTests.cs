@@ -15,13 +15,6 @@ public class CommandLineTests {
     return value == null ? null : value.Value;
   }
 
-  static string Install(string home) {
-    string installed = Host.LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe");
-    Directory.CreateDirectory(Path.GetDirectoryName(installed));
-    File.Copy(Program, installed);
-    return installed;
-  }
-
   [Fact]
   public void CheckSetupValidatesManifestAndBuildsStarter() {
     using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Program + "\" --check-setup") { UseShellExecute = false, RedirectStandardOutput = true })) {
@@ -62,7 +55,7 @@ public class CommandLineTests {
     Dictionary<string, object> before = (Dictionary<string, object>)Host.Parse(Host.Run(home, "--status").Item2)["addin"];
     Assert.Equal(false, before["registered"]);
     Assert.Equal("not-registered", before["error"]);
-    string installed = Install(home);
+    string installed = Host.Install(home);
     using (System.Diagnostics.Process process = Host.Launch(home, installed, action.Concat(new[] { "--no-open", "--quiet" }).ToArray())) {
       try {
         Dictionary<string, object> addin = (Dictionary<string, object>)Host.Parse(process.StandardOutput.ReadLine())["addin"];

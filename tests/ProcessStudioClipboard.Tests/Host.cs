@@ -22,6 +22,14 @@ static class Host {
   public static string NewHome() { string home = Path.Combine(Path.GetTempPath(), "ps-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(home); return home; }
   public static string LocalData(string home, params string[] parts) { return Path.Combine(new[] { home, ".local", "share" }.Concat(parts).ToArray()); }
 
+  /// <summary>Puts the built program at its installed path under this HOME.</summary>
+  public static string Install(string home) {
+    string installed = LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe");
+    Directory.CreateDirectory(Path.GetDirectoryName(installed));
+    File.Copy(Path.Combine(Folder, "ProcessStudioClipboard.exe"), installed);
+    return installed;
+  }
+
   public static Process Launch(string home, string program, params string[] args) {
     ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Folder, "WindowsHost.exe"), program }.Concat(args).Select(item => "\"" + item + "\""))) {
       UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
