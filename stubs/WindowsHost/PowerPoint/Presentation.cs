@@ -222,7 +222,7 @@ namespace WindowsHost.PowerPoint {
     readonly XElement styles;
     internal TextStyles(Presentation presentation, XElement styles) { this.presentation = presentation; this.styles = styles; }
     public TextStyle Item(int type) {
-      return new TextStyle(presentation, styles.Element(Presentation.P + (type == 2 ? "titleStyle" : type == 3 ? "bodyStyle" : "otherStyle")));
+      return new TextStyle(presentation, styles?.Element(Presentation.P + (type == 2 ? "titleStyle" : type == 3 ? "bodyStyle" : "otherStyle")));
     }
   }
 
@@ -231,7 +231,7 @@ namespace WindowsHost.PowerPoint {
     readonly XElement style;
     internal TextStyle(Presentation presentation, XElement style) { this.presentation = presentation; this.style = style; }
     public TextStyle Levels { get { return this; } }
-    public Level Item(int level) { return new Level(presentation, style.Element(Presentation.A + ("lvl" + level + "pPr")).Element(Presentation.A + "defRPr")); }
+    public Level Item(int level) { return new Level(presentation, style?.Element(Presentation.A + ("lvl" + level + "pPr"))?.Element(Presentation.A + "defRPr")); }
   }
 
   /// <summary>A master style level's font gives the stored typefaces, theme references included.</summary>
@@ -240,7 +240,7 @@ namespace WindowsHost.PowerPoint {
     readonly XElement properties;
     internal Level(Presentation presentation, XElement properties) { this.presentation = presentation; this.properties = properties; }
     internal XElement Properties { get { return properties; } }
-    public Font Font { get { return new Font(presentation, new List<XElement> { properties }, null, false); } }
+    public Font Font { get { return new Font(presentation, properties == null ? new List<XElement>() : new List<XElement> { properties }, null, false); } }
   }
 
   public sealed class Theme {
