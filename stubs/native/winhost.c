@@ -174,17 +174,11 @@ static HRESULT StorageOpenStream(ComObject *self, const uint16_t *name, void *re
     return input ? 0 : STG_E_FILENOTFOUND;
 }
 
-static HRESULT StorageStat(ComObject *self, StatStg *stat, uint32_t flags) {
-    memset(stat, 0, sizeof(StatStg));
-    stat->type = 1;
-    return 0;
-}
-
 /* IUnknown, CreateStream, OpenStream, CreateStorage, OpenStorage, CopyTo, MoveElementTo, Commit,
  * Revert, EnumElements, DestroyElement, RenameElement, SetElementTimes, SetClass, SetStateBits, Stat. */
 static void *storageVtable[] = { QueryInterface, ObjectAddRef, ObjectRelease, NotImplemented, StorageOpenStream,
     NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented,
-    NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented, StorageStat };
+    NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented, NotImplemented };
 
 HRESULT StgOpenStorage(const uint16_t *path, void *priority, uint32_t mode, void *exclude, uint32_t reserved, void **storage) {
     static int ready;
