@@ -35,15 +35,10 @@ namespace WindowsHost.PowerPoint {
     internal readonly List<Presentation> Items = new List<Presentation>();
     public int Count { get { return Items.Count; } }
 
-    public Presentation Open(string path, int readOnly = 0, int untitled = 0, int withWindow = -1) {
-      Presentation presentation = Presentation.Load(Path.GetFullPath(path), this);
-      if (withWindow != 0) presentation.Window = new DocumentWindow();
-      Items.Add(presentation);
-      return presentation;
-    }
+    public Presentation Open(string path, int readOnly = 0, int untitled = 0, int withWindow = -1) { return Keep(Presentation.Load(Path.GetFullPath(path), this), withWindow); }
+    public Presentation Add(int withWindow = -1) { return Keep(Presentation.Blank(this), withWindow); }
 
-    public Presentation Add(int withWindow = -1) {
-      Presentation presentation = Presentation.Blank(this);
+    Presentation Keep(Presentation presentation, int withWindow) {
       if (withWindow != 0) presentation.Window = new DocumentWindow();
       Items.Add(presentation);
       return presentation;
