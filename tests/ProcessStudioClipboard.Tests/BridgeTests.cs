@@ -8,11 +8,9 @@ using System.Linq;
 using Xunit;
 
 public class BridgeTests {
-  static readonly string Program = Path.Combine(Host.Folder, "ProcessStudioClipboard.exe");
-
   /// <summary>Starts a bridge with a fresh HOME, runs the checks against it, then ends it.</summary>
   static void WithBridge(string[] args, Action<string> checks, bool installed = false) {
-    string home = Host.NewHome(), program = installed ? Host.Install(home) : Program;
+    string home = Host.NewHome(), program = installed ? Host.Install(home) : Host.Program;
     using (System.Diagnostics.Process process = Host.Launch(home, program, args)) {
       try { Host.WaitForHealth(); checks(Host.Token()); } finally { Host.Stop(home); }
     }

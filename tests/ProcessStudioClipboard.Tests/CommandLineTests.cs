@@ -8,8 +8,6 @@ using System.Xml.Linq;
 using Xunit;
 
 public class CommandLineTests {
-  static readonly string Program = Path.Combine(Host.Folder, "ProcessStudioClipboard.exe");
-
   static string Registry(string home, string key, string name) {
     XElement value = XDocument.Load(Path.Combine(home, ".mono", "registry", "CurrentUser", key, "values.xml")).Root.Elements().FirstOrDefault(item => (string)item.Attribute("name") == name);
     return value == null ? null : value.Value;
@@ -17,7 +15,7 @@ public class CommandLineTests {
 
   [Fact]
   public void CheckSetupValidatesManifestAndBuildsStarter() {
-    using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Program + "\" --check-setup") { UseShellExecute = false, RedirectStandardOutput = true })) {
+    using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Host.Program + "\" --check-setup") { UseShellExecute = false, RedirectStandardOutput = true })) {
       Dictionary<string, object> result = Host.Parse(process.StandardOutput.ReadLine());
       process.WaitForExit();
       Assert.Equal(0, process.ExitCode);
@@ -27,7 +25,7 @@ public class CommandLineTests {
       Assert.Equal("https://studio-web.example/addin/taskpane.html", result["sourceLocation"]);
       byte[] starter;
       using (Stream resource = typeof(ProcessStudioPowerPointAddin).Assembly.GetManifestResourceStream("ProcessStudio-Starter.pptx")) using (MemoryStream copy = new MemoryStream()) { resource.CopyTo(copy); starter = copy.ToArray(); }
-      using (Stream resource = typeof(ProcessStudioPowerPointAddin).Assembly.GetManifestResourceStream("ProcessStudio-addin.xml")) starter = ProcessStudioPowerPointAddin.BuildStarterPresentation(starter, new StreamReader(resource).ReadToEnd());
+      starter = ProcessStudioPowerPointAddin.BuildStarterPresentation(starter, Host.Manifest());
       Assert.Equal(starter.Length, result["starterBytes"]);
       Dictionary<string, string> parts = Deck.Read(starter);
       Assert.Contains("webextensiontaskpanes", parts["_rels/.rels"]);
@@ -77,7 +75,7 @@ public class CommandLineTests {
   public void FirstRunInstallsItselfAndRelaunchesSetup() {
     string home = Host.NewHome(), downloads = Path.Combine(home, "Downloads", "ProcessStudioClipboard.exe");
     Directory.CreateDirectory(Path.GetDirectoryName(downloads));
-    File.Copy(Program, downloads);
+    File.Copy(Host.Program, downloads);
     using (System.Diagnostics.Process process = Host.Launch(home, downloads, "--quiet", "--no-open")) {
       try {
         Assert.True(process.WaitForExit(60000));
@@ -85,7 +83,7 @@ public class CommandLineTests {
         // The relaunched copy writes its registration to the same output.
         Assert.Equal(true, ((Dictionary<string, object>)Host.Parse(process.StandardOutput.ReadLine())["addin"])["registered"]);
         Assert.Equal(true, Host.WaitForHealth()["addinRegistered"]);
-        Assert.Equal(new FileInfo(Program).Length, new FileInfo(Host.LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe")).Length);
+        Assert.Equal(new FileInfo(Host.Program).Length, new FileInfo(Host.LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe")).Length);
       } finally { Host.Stop(home); }
     }
   }
@@ -105,8 +103,7 @@ public class CommandLineTests {
 
   /// <summary>Run under the Windows host stand-in by UnregisterUndoesRegister, with its own HOME.</summary>
   static int Main(string[] args) {
-    using (Stream resource = typeof(ProcessStudioPowerPointAddin).Assembly.GetManifestResourceStream("ProcessStudio-addin.xml"))
-      Console.WriteLine(Host.Json.Serialize(ProcessStudioPowerPointAddin.Register(new StreamReader(resource).ReadToEnd())));
+    Console.WriteLine(Host.Json.Serialize(ProcessStudioPowerPointAddin.Register(Host.Manifest())));
     Console.WriteLine(Host.Json.Serialize(ProcessStudioPowerPointAddin.Unregister()));
     return 0;
   }

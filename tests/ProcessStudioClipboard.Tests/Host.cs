@@ -17,6 +17,7 @@ using Xunit;
 static class Host {
   public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath);
   public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 };
+  public static readonly string Program = Path.Combine(Folder, "ProcessStudioClipboard.exe");
   public const string Origin = "http://localhost:4187";
 
   public static string NewHome() { string home = Path.Combine(Path.GetTempPath(), "ps-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(home); return home; }
@@ -26,7 +27,7 @@ static class Host {
   public static string Install(string home) {
     string installed = LocalData(home, "ProcessStudio", "ProcessStudioClipboard.exe");
     Directory.CreateDirectory(Path.GetDirectoryName(installed));
-    File.Copy(Path.Combine(Folder, "ProcessStudioClipboard.exe"), installed);
+    File.Copy(Program, installed);
     return installed;
   }
 
@@ -41,12 +42,17 @@ static class Host {
 
   /// <summary>Runs the program to its end and gives its exit code, standard output and error.</summary>
   public static Tuple<int, string, string> Run(string home, params string[] args) {
-    using (Process process = Launch(home, Path.Combine(Folder, "ProcessStudioClipboard.exe"), args)) {
+    using (Process process = Launch(home, Program, args)) {
       var error = process.StandardError.ReadToEndAsync();
       string output = process.StandardOutput.ReadToEnd();
       Assert.True(process.WaitForExit(120000));
       return Tuple.Create(process.ExitCode, output, error.Result);
     }
+  }
+
+  /// <summary>The bundled add-in manifest.</summary>
+  public static string Manifest() {
+    using (Stream resource = typeof(ProcessStudioPowerPointAddin).Assembly.GetManifestResourceStream("ProcessStudio-addin.xml")) return new StreamReader(resource).ReadToEnd();
   }
 
   public static Dictionary<string, object> Parse(string json) { return Json.Deserialize<Dictionary<string, object>>(json); }

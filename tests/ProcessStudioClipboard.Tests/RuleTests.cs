@@ -8,10 +8,6 @@ using System.Text;
 using Xunit;
 
 public class RuleTests {
-  static string Manifest() {
-    using (Stream resource = typeof(ProcessStudioPowerPointAddin).Assembly.GetManifestResourceStream("ProcessStudio-addin.xml")) return new StreamReader(resource).ReadToEnd();
-  }
-
   [Theory]
   [InlineData("69f4ad5e-5390-4f29-a944-a83eb2459362", "00000000-5390-4f29-a944-a83eb2459362")]
   [InlineData("https://studio-web.example/addin/taskpane.html", "https://evil.example/addin/taskpane.html")]
@@ -19,17 +15,17 @@ public class RuleTests {
   [InlineData("<AppDomain>https://studio-hosting.example</AppDomain>", "<AppDomain>https://a.studio-hosting.example</AppDomain>")]
   [InlineData("<Host Name=\"Presentation\" />", "<Host Name=\"Presentation\" /><Host Name=\"Document\" />")]
   public void ManifestRefusesOtherAddinsAddressesAndHosts(string original, string replacement) {
-    Assert.Equal("0.5.3.0", ProcessStudioPowerPointAddin.ValidateManifest(Manifest()).version);
-    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.ValidateManifest(Manifest().Replace(original, replacement)));
+    Assert.Equal("0.5.3.0", ProcessStudioPowerPointAddin.ValidateManifest(Host.Manifest()).version);
+    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.ValidateManifest(Host.Manifest().Replace(original, replacement)));
   }
 
   [Fact]
   public void StarterConversionRefusesTaskPanesAndMacros() {
-    byte[] starter = ProcessStudioPowerPointAddin.BuildStarterPresentation(Deck.Build(""), Manifest());
-    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.BuildStarterPresentation(starter, Manifest()));
+    byte[] starter = ProcessStudioPowerPointAddin.BuildStarterPresentation(Deck.Build(""), Host.Manifest());
+    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.BuildStarterPresentation(starter, Host.Manifest()));
     Dictionary<string, byte[]> parts = Deck.Read(Deck.Build("")).ToDictionary(item => item.Key, item => Encoding.UTF8.GetBytes(item.Value));
     parts["ppt/vbaProject.bin"] = new byte[] { 1, 2, 3 };
-    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.BuildStarterPresentation(Deck.Zip(parts), Manifest()));
+    Assert.Throws<InvalidDataException>(() => ProcessStudioPowerPointAddin.BuildStarterPresentation(Deck.Zip(parts), Host.Manifest()));
   }
 
   [Fact]
