@@ -62,7 +62,7 @@ public static partial class ProcessStudioNative {
         // are counted.
         if (name.StartsWith("ppt/slides/slide") && name.EndsWith(".xml")) slides++;
         if (name == "ppt/presentation.xml") presentation = true;
-        if (name.EndsWith(".xml") || name.EndsWith(".rels")) {
+        if (lower.EndsWith(".xml") || lower.EndsWith(".rels")) {
           // With DTDs prohibited and no resolver, a DOCTYPE makes the reader throw before any
           // entity is expanded or fetched.
           var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };

@@ -32,8 +32,13 @@ public class RuleTests {
   public void CopyPackageMustBeOneSlideWithoutLinksOrForeignParts() {
     ProcessStudioNative.Validate(Deck.Build(Deck.Shapes));
     Assert.Throws<InvalidDataException>(() => ProcessStudioNative.Validate(Deck.Build(Deck.Shapes, 2)));
-    Assert.Throws<InvalidDataException>(() => ProcessStudioNative.Validate(Deck.Build(Deck.Shapes, 1, "<Relationship Id=\"rIdLink\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/hyperlink\" Target=\"https://example.org/\" TargetMode=\"External\"/>")));
-    Dictionary<string, byte[]> parts = Deck.Read(Deck.Build(Deck.Shapes)).ToDictionary(item => item.Key, item => Encoding.UTF8.GetBytes(item.Value));
+    Dictionary<string, byte[]> parts = Deck.Read(Deck.Build(Deck.Shapes, 1, "<Relationship Id=\"rIdLink\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/hyperlink\" Target=\"https://example.org/\" TargetMode=\"External\"/>")).ToDictionary(item => item.Key, item => Encoding.UTF8.GetBytes(item.Value));
+    Assert.Throws<InvalidDataException>(() => ProcessStudioNative.Validate(Deck.Zip(parts)));
+    // Part names ignore case, so an upper-case extension is still a relationships part.
+    parts["ppt/slides/_rels/slide1.xml.RELS"] = parts["ppt/slides/_rels/slide1.xml.rels"];
+    parts.Remove("ppt/slides/_rels/slide1.xml.rels");
+    Assert.Throws<InvalidDataException>(() => ProcessStudioNative.Validate(Deck.Zip(parts)));
+    parts = Deck.Read(Deck.Build(Deck.Shapes)).ToDictionary(item => item.Key, item => Encoding.UTF8.GetBytes(item.Value));
     parts["word/document.xml"] = Encoding.UTF8.GetBytes("<w/>");
     Assert.Throws<InvalidDataException>(() => ProcessStudioNative.Validate(Deck.Zip(parts)));
   }
