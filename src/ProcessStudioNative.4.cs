@@ -20,8 +20,10 @@ public static partial class ProcessStudioNative {
         for (int index=1; index <= (int)shapes.Count; index++) {
             dynamic shape=shapes.Item(index);
             string name=(string)shape.Name;
-            // A top-level "Title" gets key "\nTitle"; inside group "G" it becomes "\nG\nTitle".
+            // A top-level "Title" gets key "\nTitle"; inside group "G" it becomes "\nG\nTitle". A
+            // sibling that repeats a name adds its index, so a second "Title" at 3 is "\nTitle\n#3".
             string key=parent+"\n"+name;
+            if(list.Exists(item=>item.Key==key)) key+="\n#"+index;
             ShapeMetric m=new ShapeMetric { Key=key, Name=name, X=shape.Left, Y=shape.Top, W=shape.Width, H=shape.Height, Type=(int)shape.Type };
             if (m.Type == 6) {
                 // Type 6 is walked as a group, with its members keyed under this shape's key.
