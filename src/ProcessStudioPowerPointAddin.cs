@@ -288,7 +288,7 @@ public static class ProcessStudioPowerPointAddin
             // Uses the file's last write time. A manifest that Register left unchanged keeps its
             // older time.
             result.needsOfficeRestart = OfficeOpenedBefore(File.GetLastWriteTimeUtc(result.manifestPath));
-            bool bothViews = false;
+            bool bothViews = true;
             foreach (RegistryView view in Views())
             using (RegistryKey bits = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
             using (RegistryKey key = bits.OpenSubKey(RegistryPath, writable: false))
@@ -296,8 +296,8 @@ public static class ProcessStudioPowerPointAddin
                 // Reads the stored string without expanding environment names, then normalises
                 // both paths with GetFullPath and compares them ignoring case.
                 string value = key == null ? null : key.GetValue(AddinId, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
-                if (value != null && String.Equals(Path.GetFullPath(value), Path.GetFullPath(result.manifestPath), StringComparison.OrdinalIgnoreCase))
-                    bothViews = true;
+                if (value == null || !String.Equals(Path.GetFullPath(value), Path.GetFullPath(result.manifestPath), StringComparison.OrdinalIgnoreCase))
+                    bothViews = false;
             }
             result.registered = bothViews;
             if (!bothViews) result.error = "not-registered";
