@@ -91,7 +91,7 @@ static class Host {
       } catch (Exception) { }
     }
     for (int attempt = 0; attempt < 100; attempt++) {
-      try { Send("GET", "/health", null); Thread.Sleep(100); } catch (IOException) { Thread.Sleep(100); } catch (SocketException) { return; }
+      try { Send("GET", "/health", null); Thread.Sleep(100); } catch (SocketException) { return; } catch (Exception) { Thread.Sleep(100); }
     }
   }
 }
