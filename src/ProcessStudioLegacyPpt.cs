@@ -535,7 +535,7 @@ public static class ProcessStudioLegacyPpt {
         string json = Serializer().Serialize(new { ok = true, slides = images, width = width, height = height, slideCount = count });
         // The final check measures the whole response in UTF-8 bytes against 48 MB, since the JSON
         // adds field text on top of the base64 data.
-        if (System.Text.Encoding.UTF8.GetByteCount(json) > MaxResponseBytes) throw new ProcessStudioImportException("PPT_RENDER_TOO_LARGE", "페이지 이미지 응답이 너무 큽니다. 페이지를 나눠서 선택하세요.");
+        if (Encoding.UTF8.GetByteCount(json) > MaxResponseBytes) throw new ProcessStudioImportException("PPT_RENDER_TOO_LARGE", "페이지 이미지 응답이 너무 큽니다. 페이지를 나눠서 선택하세요.");
         return json;
       });
     } finally { Cleanup(directory); }

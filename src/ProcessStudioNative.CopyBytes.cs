@@ -78,8 +78,8 @@ public static partial class ProcessStudioNative
             double height=(double)presentation.PageSetup.SlideHeight;
             // Captured before any font is applied; VerifyMetrics later receives chosenFont along
             // with these.
-            dynamic sourceMetrics=selfTest?ProcessStudioNative.CaptureMetrics(slide.Shapes):null;
-            if(chosenFont!=null)for(int i=1;i<=shapeCount;i++)ProcessStudioNative.ApplyDestinationFont(slide.Shapes.Item(i),chosenFont);
+            dynamic sourceMetrics=selfTest?CaptureMetrics(slide.Shapes):null;
+            if(chosenFont!=null)for(int i=1;i<=shapeCount;i++)ApplyDestinationFont(slide.Shapes.Item(i),chosenFont);
             // The first shape with non-blank text supplies the reported font; if the whole-range
             // value is not concrete, the first character's font is tried.
             if(chosenFont==null)for(int i=1;i<=shapeCount;i++){
@@ -95,8 +95,8 @@ public static partial class ProcessStudioNative
             // Last fallback: the first text shape with a concrete Latin font, reusing
             // sourceMetrics in self-test to avoid a second capture.
             if(chosenFont==null && !ConcreteFont(chosenDisplay)){
-                List<ShapeMetric> metrics=sourceMetrics??ProcessStudioNative.CaptureMetrics(slide.Shapes);
-                var concrete=metrics.Find(item=>item.HasText&&ProcessStudioNative.ConcreteFont(item.Latin));
+                List<ShapeMetric> metrics=sourceMetrics??CaptureMetrics(slide.Shapes);
+                var concrete=metrics.Find(item=>item.HasText&&ConcreteFont(item.Latin));
                 if(concrete!=null)chosenDisplay=concrete.Latin;
             }
             part="Native clipboard copy";

@@ -23,7 +23,7 @@ public static partial class ProcessStudioNative {
       // COM errors for which ComBusy returns true are rethrown; every other failure is swallowed
       // and retried.
       try { activePresentation=app.ActivePresentation; }
-      catch(System.Runtime.InteropServices.COMException ex) { if(ComBusy(ex)) throw; }
+      catch(COMException ex) { if(ComBusy(ex)) throw; }
       catch {}
       if(activePresentation==null) Thread.Sleep(100);
     }
@@ -38,12 +38,12 @@ public static partial class ProcessStudioNative {
         font=selection.ShapeRange.Item(1).TextFrame.TextRange.Font;
         origin="selection";
       }
-    } catch(System.Runtime.InteropServices.COMException ex) { if(ComBusy(ex)) throw; }
+    } catch(COMException ex) { if(ComBusy(ex)) throw; }
     catch {}
     try {
       // This lookup failing leaves masterFont null, so the master step is skipped.
       masterFont=activePresentation.SlideMaster.TextStyles.Item(3).Levels.Item(1).Font;
-    } catch(System.Runtime.InteropServices.COMException ex) { if(ComBusy(ex)) throw; }
+    } catch(COMException ex) { if(ComBusy(ex)) throw; }
     catch {}
     // Origin stays "selection" even when later faces come from the master or the theme.
     FontChoice result=new FontChoice{ Origin=origin };

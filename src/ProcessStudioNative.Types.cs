@@ -14,16 +14,16 @@ public static partial class ProcessStudioNative
     public static double TestSlideWidth = 720.0;
     public static double TestSlideHeight = 540.0;
 
-    [global::System.Runtime.InteropServices.ClassInterface(global::System.Runtime.InteropServices.ClassInterfaceType.None)]
-    [global::System.Runtime.InteropServices.ComVisible(true)]
-    private sealed class BusyMessageFilter : global::ProcessStudioNative.IOleMessageFilter
+    [ClassInterface(ClassInterfaceType.None)]
+    [ComVisible(true)]
+    private sealed class BusyMessageFilter : IOleMessageFilter
     {
-        public int HandleInComingCall(int callType, global::System.IntPtr caller, int ticks, global::System.IntPtr info)
+        public int HandleInComingCall(int callType, IntPtr caller, int ticks, IntPtr info)
         {
             return 0;
         }
 
-        public int RetryRejectedCall(global::System.IntPtr callee, int ticks, int rejectType)
+        public int RetryRejectedCall(IntPtr callee, int ticks, int rejectType)
         {
             // Under the COM message filter contract, a rejected or retry-later call is retried
             // after 100 ms until 2500 ms have passed; any other case returns -1 to cancel, so at
@@ -31,7 +31,7 @@ public static partial class ProcessStudioNative
             return (((rejectType == 1) || (rejectType == 2)) && (ticks < 2500)) ? 100 : -1;
         }
 
-        public int MessagePending(global::System.IntPtr callee, int ticks, int pendingType)
+        public int MessagePending(IntPtr callee, int ticks, int pendingType)
         {
             return 2;
         }

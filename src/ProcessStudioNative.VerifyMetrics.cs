@@ -5,17 +5,18 @@
  * location still passes.
  */
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 public static partial class ProcessStudioNative
 {
-    private static void VerifyMetrics(System.Collections.Generic.List<ShapeMetric> expected, System.Collections.Generic.List<ShapeMetric> actual, FontChoice choice)
+    private static void VerifyMetrics(List<ShapeMetric> expected, List<ShapeMetric> actual, FontChoice choice)
     {
         // With equal counts and no duplicate keys allowed below, finding every expected key means
         // the shapes match one to one.
         if (actual.Count != expected.Count)
             throw new InvalidOperationException("Native paste group or leaf count changed: expected " + expected.Count + ", actual " + actual.Count + ".");
-        System.Collections.Generic.Dictionary<string, ShapeMetric> actualByName = new System.Collections.Generic.Dictionary<string, ShapeMetric>();
+        Dictionary<string, ShapeMetric> actualByName = new Dictionary<string, ShapeMetric>();
         foreach (ShapeMetric item in actual)
         {
             if (actualByName.ContainsKey(item.Key))

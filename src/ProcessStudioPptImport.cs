@@ -33,7 +33,7 @@ public static class ProcessStudioPptImport {
     /// </summary>
     static void Release(object value) { if(value != null && Marshal.IsComObject(value)) try { Marshal.ReleaseComObject(value); } catch {} }
     public static string CopyFromClipboardJson(string request) {
-        if(System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA) throw new InvalidOperationException("STA mode is required.");
+        if(Thread.CurrentThread.GetApartmentState() != ApartmentState.STA) throw new InvalidOperationException("STA mode is required.");
         if(!ProcessStudioNative.PowerPointAvailable) throw new InvalidOperationException("Windows PowerPoint is required.");
         // A null request passes this check. Only requests longer than 4096 characters are
         // rejected.
