@@ -3,10 +3,6 @@
  * size, boldness and geometry if the font change moved them.
  */
 using System;
-using System.IO.Compression;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using System.Web.Script.Serialization;
 
 public static partial class ProcessStudioNative {
     static void ApplyDestinationFont(dynamic shape, FontChoice choice) {

@@ -2,16 +2,8 @@
  * Recursively walks a COM shape collection into ShapeMetric records keyed by newline-joined name
  * paths, adding font details for shapes with text; group members are listed before their group.
  */
-using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
-using System.Dynamic;
 
 public static partial class ProcessStudioNative {
     private static List<ShapeMetric> CaptureMetrics(dynamic shapes, string parent = "") {

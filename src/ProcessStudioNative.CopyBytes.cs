@@ -8,13 +8,9 @@
  */
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using System.Drawing;
 
 public static partial class ProcessStudioNative
 {

@@ -6,13 +6,8 @@
  * missing Latin face is an error.
  */
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 public static partial class ProcessStudioNative {
   private static FontChoice DestinationFonts(dynamic app) {

@@ -3,13 +3,8 @@
  * handle incoming calls, retries of rejected calls and pending messages.
  */
 using System;
-using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 public static partial class ProcessStudioNative
 {

@@ -5,15 +5,8 @@
  * neither yields a name.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using System.Xml;
 
 public static partial class ProcessStudioNative

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 public static partial class ProcessStudioNative
 {

@@ -9,16 +9,11 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using System.Xml;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
