@@ -211,7 +211,7 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
             bool allowed = origin != null && origins.Contains(origin);
             // Records that the body was already read, so the drain step after routing does not try
             // to read it again.
-            bool addinStatusConsumedBody = false;
+            bool bodyConsumed = false;
             string response;
             int statusCode = 200;
             if (method == "OPTIONS")
@@ -281,7 +281,7 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
                         if (read == 0) return;
                         addinOffset += read;
                     }
-                    addinStatusConsumedBody = true;
+                    bodyConsumed = true;
                     try
                     {
                         Dictionary<string, object> addinRequest = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(addinBody));
@@ -331,7 +331,7 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
                     {
                         // Set before the work starts, so a failed operation still skips the drain
                         // step.
-                        addinStatusConsumedBody = true;
+                        bodyConsumed = true;
                         string request = Encoding.UTF8.GetString(body);
                         // Invoke blocks the worker until the UI thread finishes; an exception
                         // thrown there comes back here, possibly wrapped, which is why the catch
@@ -348,15 +348,15 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
                     }
                     catch (Exception exception)
                     {
-                        Exception base_error = exception.GetBaseException();
+                        Exception baseError = exception.GetBaseException();
                         // The error code comes from the import exception when the innermost error
                         // is one; otherwise a generic code is used.
-                        ProcessStudioImportException importError = base_error as ProcessStudioImportException;
+                        ProcessStudioImportException importError = baseError as ProcessStudioImportException;
                         statusCode = 422;
                         response = json.Serialize(new
                         {
                             ok = false,
-                            error = base_error.Message,
+                            error = baseError.Message,
                             code = importError == null ? "PPT_OPERATION_FAILED" : importError.Code
                         });
                     }
@@ -370,7 +370,7 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
             // For bodies left unread (rejected or unknown routes), up to 64 KiB is read and
             // discarded first; closing a TCP socket with unread data can reset the connection and
             // lose the reply. Larger bodies are left unread.
-            if (!addinStatusConsumedBody)
+            if (!bodyConsumed)
             {
                 string contentLength;
                 int pendingLength;

@@ -212,13 +212,12 @@ public static class ProcessStudioLegacyPpt {
   /// and 1920 by 1080 first, then 1280 by 720 if that file is too big. Each try overwrites the same
   /// output path.
   /// </summary>
-  static byte[] ExportPng(dynamic value, string output, double width, double height, out int pixelWidth, out int pixelHeight) {
-    dynamic presentation = value;
+  static byte[] ExportPng(dynamic slide, string output, double width, double height, out int pixelWidth, out int pixelHeight) {
     pixelWidth = 0; pixelHeight = 0;
     foreach (int longSide in new int[] { 1920, 1280, 960, 640 }) {
       double scale = longSide / Math.Max(width, height);
       int exportWidth = Math.Max(1, (int)Math.Round(width * scale)), exportHeight = Math.Max(1, (int)Math.Round(height * scale));
-      presentation.Export(output, "PNG", exportWidth, exportHeight);
+      slide.Export(output, "PNG", exportWidth, exportHeight);
       FileInfo rendered = new FileInfo(output);
       if (rendered.Length >= (long)6 * 1024 * 1024) continue;
       // A file under 24 bytes cannot hold the signature plus the width and height read below.

@@ -41,7 +41,7 @@ public static partial class ProcessStudioNative
         bool createdApp=false;
         // Stage label updated before each step; the catch block prefixes the error message with
         // it.
-        string part="PowerPoint activation";
+        string stage="PowerPoint activation";
         // A fresh GUID per call keeps concurrent calls from sharing a temp file.
         string tempPath=Path.Combine(Path.GetTempPath(),"process-studio-"+Guid.NewGuid().ToString("N")+".pptx");
         try
@@ -59,15 +59,15 @@ public static partial class ProcessStudioNative
             // Saved so it can be reactivated later; ignored when PowerPoint has no window.
             try{ originalWindow=app.ActiveWindow; }catch{}
             if(fontMode=="destination"){
-                part="Destination font";
+                stage="Destination font";
                 chosenFont=DestinationFonts(app);
                 chosenDisplay=chosenFont.Display;
             }
-            part="PPTX open";
+            stage="PPTX open";
             // Opened read-only and without a window.
             presentation=app.Presentations.Open(tempPath,-1,0,0);
             dynamic slide=presentation.Slides.Item(1);
-            part="Shape read";
+            stage="Shape read";
             int shapeCount=(int)slide.Shapes.Count;
             if(shapeCount==0) throw new InvalidDataException("There are no shapes to copy.");
             double width=(double)presentation.PageSetup.SlideWidth;
@@ -95,7 +95,7 @@ public static partial class ProcessStudioNative
                 var concrete=metrics.Find(item=>item.HasText&&ConcreteFont(item.Latin));
                 if(concrete!=null)chosenDisplay=concrete.Latin;
             }
-            part="Native clipboard copy";
+            stage="Native clipboard copy";
             Exception lastCopyError=null;
             // 1-based indices for all shapes, so Range copies them together; 3 shapes give
             // {1,2,3}.
@@ -112,14 +112,14 @@ public static partial class ProcessStudioNative
             if(selfTest && !String.IsNullOrEmpty(PreviewPath))
                 slide.Export(PreviewPath,"PNG",1600,(int)Math.Round(1600*height/width));
 
-            part="Clipboard read";
+            stage="Clipboard read";
             Thread.Sleep(75);
             copied=ReadClipboard();
-            part="Clipboard owner transfer";
+            stage="Clipboard owner transfer";
             // Re-posting the data object and flushing it makes the clipboard content stay
             // available after the source presentation closes below.
             Marshal.ThrowExceptionForHR(ClipboardCall(()=>OleSetClipboard(copied)));
-            part="Clipboard persistence";
+            stage="Clipboard persistence";
             Marshal.ThrowExceptionForHR(ClipboardCall(()=>OleFlushClipboard()));
             Marshal.FinalReleaseComObject(slide);
             // Marked saved so Close does not prompt; nulling it stops finally from closing it
@@ -131,7 +131,7 @@ public static partial class ProcessStudioNative
             bool pasteVerified=false;
         if(selfTest)
         {
-            part="Paste after source close";
+            stage="Paste after source close";
             testPresentation=app.Presentations.Add(0);
             testPresentation.PageSetup.SlideWidth=TestSlideWidth;
             testPresentation.PageSetup.SlideHeight=TestSlideHeight;
@@ -180,7 +180,7 @@ public static partial class ProcessStudioNative
         }
         catch(Exception error)
         {
-            throw new InvalidOperationException(part+": "+error.Message,error);
+            throw new InvalidOperationException(stage+": "+error.Message,error);
         }
         finally
         {

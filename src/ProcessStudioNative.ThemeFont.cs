@@ -15,7 +15,7 @@ public static partial class ProcessStudioNative
   {
     // COM errors for which ComBusy is true propagate; any other failure, or a name ConcreteFont
     // rejects, falls through to the XML route.
-    try{dynamic p=presentation;string f=(string)(major?p.SlideMaster.Theme.ThemeFontScheme.MajorFont:p.SlideMaster.Theme.ThemeFontScheme.MinorFont).Item(language).Name;if(ConcreteFont(f))return f;}catch(COMException q){if(ComBusy(q))throw;}catch{}
+    try{dynamic p=presentation;string f=(string)(major?p.SlideMaster.Theme.ThemeFontScheme.MajorFont:p.SlideMaster.Theme.ThemeFontScheme.MinorFont).Item(language).Name;if(ConcreteFont(f))return f;}catch(COMException ex){if(ComBusy(ex))throw;}catch{}
     // A new GUID per call keeps concurrent calls from sharing a file, which finally deletes.
     string file=Path.Combine(Path.GetTempPath(),"process-studio-fonts-"+Guid.NewGuid().ToString("N")+".xml");
     try{
@@ -31,7 +31,7 @@ public static partial class ProcessStudioNative
       // Language 3 then tries script entries Hang, Jpan, Hans, Hant in order, returning the first
       // accepted typeface.
       if(language==3)foreach(string name in new[]{"Hang","Jpan","Hans","Hant"}){part=font.SelectSingleNode("*[local-name()='font' and @script='"+name+"']");f=part==null||part.Attributes["typeface"]==null?"":part.Attributes["typeface"].Value;if(ConcreteFont(f))return f;}
-    }catch(COMException q){if(ComBusy(q))throw;}catch{}finally{try{File.Delete(file);}catch{}}
+    }catch(COMException ex){if(ComBusy(ex))throw;}catch{}finally{try{File.Delete(file);}catch{}}
     return "";
   }
   private static string ResolveFont(string value,object presentation,int language)
@@ -40,7 +40,7 @@ public static partial class ProcessStudioNative
     bool major=(value??"").StartsWith("+mj",StringComparison.OrdinalIgnoreCase);
     // Example: "+mn-ea" gives minor font with language 3, while "+mj-lt" gives major font with the
     // caller's language.
-    int l=(value??"").EndsWith("-ea",StringComparison.OrdinalIgnoreCase)?3:(value??"").EndsWith("-cs",StringComparison.OrdinalIgnoreCase)?2:language;
-    return ThemeFont(presentation,major,l);
+    int themeLanguage=(value??"").EndsWith("-ea",StringComparison.OrdinalIgnoreCase)?3:(value??"").EndsWith("-cs",StringComparison.OrdinalIgnoreCase)?2:language;
+    return ThemeFont(presentation,major,themeLanguage);
   }
 }

@@ -15,18 +15,18 @@ public static partial class ProcessStudioNative
         // the shapes match one to one.
         if (actual.Count != expected.Count)
             throw new InvalidOperationException("Native paste group or leaf count changed: expected " + expected.Count + ", actual " + actual.Count + ".");
-        Dictionary<string, ShapeMetric> actualByName = new Dictionary<string, ShapeMetric>();
+        Dictionary<string, ShapeMetric> actualByKey = new Dictionary<string, ShapeMetric>();
         foreach (ShapeMetric item in actual)
         {
-            if (actualByName.ContainsKey(item.Key))
+            if (actualByKey.ContainsKey(item.Key))
                 throw new InvalidOperationException("Native paste produced duplicate shape names.");
-            actualByName.Add(item.Key, item);
+            actualByKey.Add(item.Key, item);
         }
 
         // If every shape has Type 6, leafExpected is null and verification fails.
         ShapeMetric leafExpected = expected.Find(delegate(ShapeMetric item) { return item.Type != 6; });
         ShapeMetric leafActual = null;
-        if (leafExpected == null || !actualByName.TryGetValue(leafExpected.Key, out leafActual))
+        if (leafExpected == null || !actualByKey.TryGetValue(leafExpected.Key, out leafActual))
             throw new InvalidOperationException("Native paste lost an editable leaf shape.");
         // Example: an anchor expected at (10, 20) and pasted at (110, 25) gives deltas of 100 and
         // 5, so a leaf expected at (30, 40) must land within 0.05 of (130, 45).
@@ -36,7 +36,7 @@ public static partial class ProcessStudioNative
         foreach (ShapeMetric metric in expected)
         {
             ShapeMetric pasted;
-            if (!actualByName.TryGetValue(metric.Key, out pasted) || metric.Type != pasted.Type)
+            if (!actualByKey.TryGetValue(metric.Key, out pasted) || metric.Type != pasted.Type)
                 throw new InvalidOperationException("Native paste changed the group hierarchy or object type for " + metric.Name + ".");
             // Type 6 shapes are checked only for presence and type.
             if (metric.Type == 6) continue;
