@@ -134,7 +134,7 @@ public static class ProcessStudioLegacyPpt {
           total += entry.Length;
           // ZipArchiveEntry.Length is the uncompressed size, so this caps expansion at 32 MB per
           // entry and 128 MB in total, checked as entries are visited.
-          if (total > (long)128 * 1024 * 1024 || entry.Length > (long)32 * 1024 * 1024) throw Invalid("PPTX 압축 해제 크기가 너무 큽니다.");
+          if (total > 128 * 1024 * 1024 || entry.Length > MaxInputBytes) throw Invalid("PPTX 압축 해제 크기가 너무 큽니다.");
           // Name-based refusal of macro, ActiveX, web extension and external link parts, made
           // before any entry content is read.
           if (lower.Contains("vbaproject") || lower.Contains("activex") || lower.StartsWith("ppt/webextensions/") || lower.Contains("externallinks")) throw new ProcessStudioImportException("PPT_ACTIVE_CONTENT", "매크로·ActiveX·자동 외부 연결이 있는 파일은 미리 변환한 PPTX를 사용하세요.");
@@ -219,7 +219,7 @@ public static class ProcessStudioLegacyPpt {
       int exportWidth = Math.Max(1, (int)Math.Round(width * scale)), exportHeight = Math.Max(1, (int)Math.Round(height * scale));
       slide.Export(output, "PNG", exportWidth, exportHeight);
       FileInfo rendered = new FileInfo(output);
-      if (rendered.Length >= (long)6 * 1024 * 1024) continue;
+      if (rendered.Length >= 6 * 1024 * 1024) continue;
       // A file under 24 bytes cannot hold the signature plus the width and height read below.
       if (rendered.Length < 24) throw new ProcessStudioImportException("PPT_RENDER_FAILED", "PowerPoint 페이지 이미지를 만들지 못했습니다.");
       byte[] bytes = File.ReadAllBytes(output); byte[] magic = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
@@ -500,7 +500,7 @@ public static class ProcessStudioLegacyPpt {
         double width, height; int count; Dimensions(presentation, out width, out height, out count);
         string output = Path.Combine(directory, "converted.pptx"); const int PpSaveAsOpenXmlPresentation = 24; presentation.SaveCopyAs(output, PpSaveAsOpenXmlPresentation);
         // The 32 MB limit is checked on disk before the file is read into memory.
-        FileInfo file = new FileInfo(output); if (file.Length > (long)MaxInputBytes) throw Invalid("변환된 PPTX가 32MB를 넘습니다.");
+        FileInfo file = new FileInfo(output); if (file.Length > MaxInputBytes) throw Invalid("변환된 PPTX가 32MB를 넘습니다.");
         // The converted package must pass the same scan as an uploaded one before it is returned.
         byte[] converted = File.ReadAllBytes(output); ValidateRenderPackage(converted);
         return Serializer().Serialize(new { ok = true, pptx = Convert.ToBase64String(converted), width = width, height = height, slides = count, sourceFormat = extension.Substring(1) });

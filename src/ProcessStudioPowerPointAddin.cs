@@ -510,9 +510,8 @@ public static class ProcessStudioPowerPointAddin
         {
             // More than 4096 entries is refused before any part is read.
             if (archive.Entries.Count > 4096) throw new InvalidDataException("시작 문서의 부분 수가 너무 많습니다.");
-            foreach (ZipArchiveEntry item in archive.Entries)
+            foreach (ZipArchiveEntry entry in archive.Entries)
             {
-                ZipArchiveEntry entry = item;
                 string name = entry.FullName;
                 string lower = name.ToLowerInvariant();
                 // Sizes use each entry's declared uncompressed length: one part over 32 MiB or a

@@ -45,7 +45,7 @@ public static class ProcessStudioPptImport {
         // The finally block closes the temporary deck and sets Saved first, so that Close does not
         // prompt. It then brings the user's window back to the front. It quits PowerPoint only
         // when this method started it and no decks are left open.
-        object app = null; object presentation = null; object slide = null; object pasted = null; object activeWindow = null; bool startedPowerPoint = false;
+        dynamic app = null, presentation = null, slide = null, pasted = null, activeWindow = null; bool startedPowerPoint = false;
         string stage = "PowerPoint clipboard import";
         string path = Path.Combine(Path.GetTempPath(), "process-studio-import-" + Guid.NewGuid().ToString("N") + ".pptx");
         try {
@@ -54,31 +54,28 @@ public static class ProcessStudioPptImport {
             try { app = Marshal.GetActiveObject("PowerPoint.Application"); }
             catch(COMException) { app = Activator.CreateInstance(Type.GetTypeFromProgID("PowerPoint.Application")); startedPowerPoint = true; }
             double sourceWidth = 960, sourceHeight = 540;
-            dynamic application = app;
             // If no presentation is open, or any of these property reads fails, the size stays at
             // the 960×540 default.
-            try { activeWindow = application.ActiveWindow; dynamic sourcePresentation = application.ActivePresentation; sourceWidth = (double)sourcePresentation.PageSetup.SlideWidth; sourceHeight = (double)sourcePresentation.PageSetup.SlideHeight; Release(sourcePresentation); } catch {}
+            try { activeWindow = app.ActiveWindow; dynamic sourcePresentation = app.ActivePresentation; sourceWidth = (double)sourcePresentation.PageSetup.SlideWidth; sourceHeight = (double)sourcePresentation.PageSetup.SlideHeight; Release(sourcePresentation); } catch {}
             // Sizes outside 72–4032 points fall back to the default. For example, a width of 50
             // resets both width and height.
             if(sourceWidth < 72 || sourceWidth > 4032 || sourceHeight < 72 || sourceHeight > 4032) { sourceWidth = 960; sourceHeight = 540; }
             stage = "Temporary presentation";
-            presentation = application.Presentations.Add(MsoFalse);
-            dynamic temp = presentation;
-            temp.PageSetup.SlideWidth = sourceWidth;
-            temp.PageSetup.SlideHeight = sourceHeight;
-            slide = temp.Slides.Add(1, PpLayoutBlank);
-            dynamic targetSlide = slide;
+            presentation = app.Presentations.Add(MsoFalse);
+            presentation.PageSetup.SlideWidth = sourceWidth;
+            presentation.PageSetup.SlideHeight = sourceHeight;
+            slide = presentation.Slides.Add(1, PpLayoutBlank);
             stage = "Native clipboard paste";
             COMException pasteError = null;
             // A paste is tried up to 25 times, 100 ms apart, which is about 2.5 s in total. Only
             // COMException leads to a retry, and the last one is rethrown.
-            for(int attempt = 0; attempt < 25; attempt++) { try { pasted = targetSlide.Shapes.Paste(); pasteError = null; break; } catch(COMException ex) { pasteError = ex; Thread.Sleep(100); } }
+            for(int attempt = 0; attempt < 25; attempt++) { try { pasted = slide.Shapes.Paste(); pasteError = null; break; } catch(COMException ex) { pasteError = ex; Thread.Sleep(100); } }
             if(pasteError != null) throw pasteError;
             // The slide was added blank, so this count should be just the pasted objects.
-            int pastedCount = (int)targetSlide.Shapes.Count;
+            int pastedCount = (int)slide.Shapes.Count;
             if(pastedCount < 1 || pastedCount > 2000) throw new InvalidDataException("Import a selection containing 1 to 2,000 PowerPoint objects.");
             stage = "PowerPoint file capture";
-            temp.SaveAs(path, PpSaveAsOpenXMLPresentation);
+            presentation.SaveAs(path, PpSaveAsOpenXMLPresentation);
             byte[] bytes = File.ReadAllBytes(path);
             ProcessStudioNative.Validate(bytes);
             var js=new JavaScriptSerializer{MaxJsonLength=48*1024*1024};
@@ -86,6 +83,6 @@ public static class ProcessStudioPptImport {
             // later to see whether the clipboard changed.
             return js.Serialize(new { ok=true, pptx=Convert.ToBase64String(bytes), width=sourceWidth, height=sourceHeight, shapes=pastedCount, clipboardSequence=GetClipboardSequenceNumber() });
         } catch(Exception exception) { throw new InvalidOperationException(stage + ": " + exception.Message, exception); }
-        finally { Release(pasted); Release(slide); if(presentation != null) try { dynamic document=presentation; document.Saved=-1; document.Close(); } catch {} Release(presentation); if(activeWindow != null) try { dynamic window=activeWindow; window.Activate(); } catch {} Release(activeWindow); if(startedPowerPoint && app != null) try { dynamic powerPoint=app; if(powerPoint.Presentations.Count == 0) powerPoint.Quit(); } catch {} Release(app); try { if(File.Exists(path)) File.Delete(path); } catch {} OleUninitialize(); }
+        finally { Release(pasted); Release(slide); if(presentation != null) try { presentation.Saved=-1; presentation.Close(); } catch {} Release(presentation); if(activeWindow != null) try { activeWindow.Activate(); } catch {} Release(activeWindow); if(startedPowerPoint && app != null) try { if(app.Presentations.Count == 0) app.Quit(); } catch {} Release(app); try { if(File.Exists(path)) File.Delete(path); } catch {} OleUninitialize(); }
     }
 }
