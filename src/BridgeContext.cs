@@ -229,7 +229,7 @@ internal sealed class BridgeContext : ApplicationContext, IDisposable
                     protocol = 1,
                     available = true,
                     powerPointAvailable = pptAvailable,
-                    appVersion = "0.5.3",
+                    appVersion = DesktopProgram.AppVersion,
                     destinationFont = true,
                     paste = true,
                     supportsLegacyPpt = true,
